@@ -555,6 +555,7 @@ namespace Nop.Plugin.Payments.Postfinance
             _localizationService.DeletePluginLocaleResource("Plugins.Payments.Postfinance.Fields.ShopUrl.hint");
             _localizationService.DeletePluginLocaleResource("Plugins.Payments.Postfinance.Fields.PurchaseCode");
             _localizationService.DeletePluginLocaleResource("Plugins.Payments.Postfinance.Fields.PurchaseCode.hint");
+            _localizationService.DeletePluginLocaleResource("plugins.payments.postfinance.paymentmethoddescription");
 
             base.Uninstall();
         }
