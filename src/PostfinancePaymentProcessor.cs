@@ -195,7 +195,8 @@ namespace Nop.Plugin.Payments.Postfinance
             shaList.Add(@"BACKURL=" + url + @"Plugins/PaymentPostfinance/CancelOrder");
 
             // Billing fields are URI-escaped before both posting and signing, so the signed value
-            // is the escaped form, not the raw text.
+            // is the escaped form, not the raw text. An optional field with no value is left out of
+            // both, as the gateway signs only the fields that have a value.
             remotePostHelper.Add("EMAIL", Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.Email));
             shaList.Add(@"EMAIL=" + Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.Email));
 
@@ -204,12 +205,15 @@ namespace Nop.Plugin.Payments.Postfinance
             remotePostHelper.Add("CN", Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.FirstName) + " " + Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.LastName));
             shaList.Add(@"CN=" + Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.FirstName) + " " + Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.LastName));
 
-            remotePostHelper.Add("OWNERZIP", Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.ZipPostalCode));
-            shaList.Add(@"OWNERZIP=" + Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.ZipPostalCode));
+            if (!string.IsNullOrEmpty(postProcessPaymentRequest.Order.BillingAddress.ZipPostalCode))
+            {
+                remotePostHelper.Add("OWNERZIP", Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.ZipPostalCode));
+                shaList.Add(@"OWNERZIP=" + Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.ZipPostalCode));
+            }
 
             // Address2 is appended after a space only when it is not null. When it is null, only
             // Address1 is sent.
-            string ownerAddress = Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.Address1);
+            string ownerAddress = Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.Address1 ?? string.Empty);
             try
             {
                 if (postProcessPaymentRequest.Order.BillingAddress.Address2 != null)
@@ -222,14 +226,23 @@ namespace Nop.Plugin.Payments.Postfinance
 
             }
                 
-            remotePostHelper.Add("OWNERADDRESS", ownerAddress);
-            shaList.Add(@"OWNERADDRESS=" + ownerAddress);
+            if (ownerAddress.Length > 0)
+            {
+                remotePostHelper.Add("OWNERADDRESS", ownerAddress);
+                shaList.Add(@"OWNERADDRESS=" + ownerAddress);
+            }
 
-            remotePostHelper.Add("OWNERCTY", Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.City));
-            shaList.Add(@"OWNERCTY=" + Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.City));
+            if (!string.IsNullOrEmpty(postProcessPaymentRequest.Order.BillingAddress.City))
+            {
+                remotePostHelper.Add("OWNERCTY", Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.City));
+                shaList.Add(@"OWNERCTY=" + Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.City));
+            }
 
-            remotePostHelper.Add("OWNERTELNO", Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.PhoneNumber));
-            shaList.Add(@"OWNERTELNO=" + Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.PhoneNumber));
+            if (!string.IsNullOrEmpty(postProcessPaymentRequest.Order.BillingAddress.PhoneNumber))
+            {
+                remotePostHelper.Add("OWNERTELNO", Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.PhoneNumber));
+                shaList.Add(@"OWNERTELNO=" + Uri.EscapeUriString(postProcessPaymentRequest.Order.BillingAddress.PhoneNumber));
+            }
 
             remotePostHelper.Add("COM", "com");
             shaList.Add(@"COM=com");

@@ -49,9 +49,19 @@ namespace Nop.Plugin.Payments.Postfinance.Tests
             Assert.Equal("031%20000%2000%2000", form.Fields["OWNERTELNO"]);
             Assert.Equal("cp", form.Fields["COMPLUS"]);
             Assert.Equal(21, form.Fields.Count);
-            var signed = form.Fields.Where(field => field.Key != "SHASIGN").Select(field => field.Key + "=" + field.Value + "in-secret");
-            Assert.Equal(TestHost.Sha1(string.Concat(signed.Order(StringComparer.Ordinal))), form.Fields["SHASIGN"]);
+            AssertSigned(form);
             Assert.Contains("Payment status: Pending", await host.GetString("orderdetails/1"));
+
+            var withoutOptionalFields = await host.PlaceOrder("PhoneNumber", "City", "ZipPostalCode");
+            Assert.Equal(TestHost.TestEndpoint, withoutOptionalFields.Action);
+            Assert.Equal(18, withoutOptionalFields.Fields.Count);
+            AssertSigned(withoutOptionalFields);
+
+            static void AssertSigned(GatewayForm form)
+            {
+                var signed = form.Fields.Where(field => field.Key != "SHASIGN").Select(field => field.Key + "=" + field.Value + "in-secret");
+                Assert.Equal(TestHost.Sha1(string.Concat(signed.Order(StringComparer.Ordinal))), form.Fields["SHASIGN"]);
+            }
         }
 
         [Fact]
@@ -69,15 +79,23 @@ namespace Nop.Plugin.Payments.Postfinance.Tests
         }
 
         [Fact]
-        public async Task Signed_return_with_status_9_marks_the_order_paid()
+        public async Task Signed_return_with_status_9_marks_the_order_paid_and_an_authorization_leaves_it_pending()
         {
             using var host = await ConfiguredHost();
             var orderId = (await host.PlaceOrder()).Fields["ORDERID"];
+            var authorized = (await host.PlaceOrder()).Fields["ORDERID"];
 
             var response = await host.Client.GetAsync(TestHost.ReturnUrl(orderId, "9", "out-secret"));
 
             Assert.Equal("/checkout/completed/" + orderId, response.RequestMessage.RequestUri.AbsolutePath);
             Assert.Contains("Payment status: Paid", await response.Content.ReadAsStringAsync());
+            var page = await host.GetString(TestHost.ReturnUrl(orderId, "9", "out-secret"));
+            Assert.Contains("Order status: Processing", page);
+            Assert.Contains("Payment status: Paid", page);
+
+            page = await host.GetString(TestHost.ReturnUrl(authorized, "5", "out-secret"));
+            Assert.Contains("Order status: Pending", page);
+            Assert.Contains("Payment status: Pending", page);
         }
 
         [Fact]

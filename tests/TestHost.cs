@@ -44,10 +44,10 @@ namespace Nop.Plugin.Payments.Postfinance.Tests
 
         public async Task<string> GetString(string url) => await Client.GetStringAsync(url);
 
-        /// <summary>Places an order at checkout and gives the form that the response posts to the gateway</summary>
-        public async Task<GatewayForm> PlaceOrder()
+        /// <summary>Places an order at checkout, without the fields left out, and gives the form that the response posts to the gateway</summary>
+        public async Task<GatewayForm> PlaceOrder(params string[] leftOut)
         {
-            var response = await Client.PostAsync("checkout", new FormUrlEncodedContent(new Dictionary<string, string>
+            var fields = new Dictionary<string, string>
             {
                 ["Email"] = "anna@example.ch",
                 ["FirstName"] = "Anna",
@@ -58,7 +58,8 @@ namespace Nop.Plugin.Payments.Postfinance.Tests
                 ["City"] = "Bern",
                 ["PhoneNumber"] = "031 000 00 00",
                 ["OrderTotal"] = "19.99"
-            }));
+            };
+            var response = await Client.PostAsync("checkout", new FormUrlEncodedContent(fields.Where(field => !leftOut.Contains(field.Key))));
             return new GatewayForm(await response.Content.ReadAsStringAsync());
         }
 

@@ -184,6 +184,8 @@ namespace Nop.Plugin.Payments.Postfinance.Controllers
             List<string> keylist = new List<string>();
            
             bool isCompleted = false;
+            // authorized (5) or pending (51, 91): the order is neither paid nor cancelled
+            bool isPending = false;
 
             //List to store Parameters
             Dictionary<string, string> dict = new Dictionary<string, string>();
@@ -210,6 +212,7 @@ namespace Nop.Plugin.Payments.Postfinance.Controllers
                     if (key.ToUpper() == "SHASIGN")
                         break;
                     if (key == "STATUS" && foo == "9") isCompleted = true;
+                    if (key == "STATUS" && (foo == "5" || foo == "51" || foo == "91")) isPending = true;
                     keylist.Add(key.ToUpper() + "=" + WebUtility.UrlDecode(foo));
                 }
             }
@@ -225,7 +228,7 @@ namespace Nop.Plugin.Payments.Postfinance.Controllers
             {
                 Order order = _orderService.GetOrderById(orderID);
                 if (_orderProcessingService.CanMarkOrderAsPaid(order) && isCompleted) _orderProcessingService.MarkOrderAsPaid(order);
-                else _orderProcessingService.CancelOrder(order, true);
+                else if (!isCompleted && !isPending) _orderProcessingService.CancelOrder(order, true);
             }
             return RedirectToRoute("CheckoutCompleted", new { orderId = orderID });            
         }
