@@ -138,7 +138,7 @@ namespace Nop.Plugin.Payments.Postfinance
             remotePostHelper.Url = GetPostfinanceUrl();
 
             //Create SHA-key
-            var sha = this._PostfinancePaymentSettings.Secret;
+            var secret = this._PostfinancePaymentSettings.Secret;
             // Collects "NAME=value" entries used only to compute SHASIGN. Names must be the same
             // uppercase parameter names that are posted.
             List<string> shaList = new List<string>();
@@ -259,7 +259,7 @@ namespace Nop.Plugin.Payments.Postfinance
             foreach (var item in shaList)
             {
                 shaSignature.Append(item);
-                shaSignature.Append(sha);
+                shaSignature.Append(secret);
             }
 
             // SHASIGN is posted but is itself excluded from shaList, since it cannot sign its own

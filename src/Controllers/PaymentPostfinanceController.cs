@@ -172,8 +172,8 @@ namespace Nop.Plugin.Payments.Postfinance.Controllers
         {
             int orderID = Int32.Parse(_webHelper.QueryString<string>("orderID"));
             string postedHash = _webHelper.QueryString<string>("SHASIGN");
-            string pString = HttpContext.Request.QueryString.ToString();
-            pString = pString.Substring(pString.IndexOf('?') + 1);
+            string queryString = HttpContext.Request.QueryString.ToString();
+            queryString = queryString.Substring(queryString.IndexOf('?') + 1);
             // Load settings for a chosen store scope
             var storeScope = _storeContext.ActiveStoreScopeConfiguration;
 
@@ -190,14 +190,14 @@ namespace Nop.Plugin.Payments.Postfinance.Controllers
             //List to store Parameters
             Dictionary<string, string> dict = new Dictionary<string, string>();
             // split the paarms by the '&' sign
-            string[] parameterPairs = pString.Split('&');
+            string[] parameterPairs = queryString.Split('&');
             //spilt each name value pair by the '=' sign
             foreach (string s in parameterPairs)
             {
                 _logger.Error("xxxxxxxxxxxxxxReturn parameters from Postfinance: ", new NopException(s));
-                string[] foo = s.Split('=');
+                string[] nameValue = s.Split('=');
 
-                dict.Add(foo[0], foo.Length > 1 ? foo[1] : "");
+                dict.Add(nameValue[0], nameValue.Length > 1 ? nameValue[1] : "");
             }
 
             foreach (KeyValuePair<string, string> kvp in dict)
@@ -205,15 +205,15 @@ namespace Nop.Plugin.Payments.Postfinance.Controllers
                 // Key
                 string key = kvp.Key;
                 // Value
-                string foo = kvp.Value;
+                string value = kvp.Value;
                 //The SHASIGN parameter ends the parameters used for Sha checking
                 if (key != null)
                 {
                     if (key.ToUpper() == "SHASIGN")
                         break;
-                    if (key == "STATUS" && foo == "9") isCompleted = true;
-                    if (key == "STATUS" && (foo == "5" || foo == "51" || foo == "91")) isPending = true;
-                    keylist.Add(key.ToUpper() + "=" + WebUtility.UrlDecode(foo));
+                    if (key == "STATUS" && value == "9") isCompleted = true;
+                    if (key == "STATUS" && (value == "5" || value == "51" || value == "91")) isPending = true;
+                    keylist.Add(key.ToUpper() + "=" + WebUtility.UrlDecode(value));
                 }
             }
             keylist.Sort();
