@@ -292,9 +292,7 @@ namespace Nop.Plugin.Payments.Postfinance
         /// <returns>Additional handling fee</returns>
         public decimal GetAdditionalHandlingFee(IList<ShoppingCartItem> cart)
         {
-            // No handling fee is ever added. The int is widened to decimal on return.
-            int additionalHandlingFee = 0;
-            return additionalHandlingFee;
+            return decimal.Zero;
         }
 
         /// <summary>
@@ -490,7 +488,7 @@ namespace Nop.Plugin.Payments.Postfinance
 
         #endregion
 
-        #region Ovverides
+        #region Overrides
         public override string GetConfigurationPageUrl()
         {
             // GetStoreLocation is expected to end with a slash, since the admin path is appended

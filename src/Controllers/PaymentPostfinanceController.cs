@@ -189,9 +189,9 @@ namespace Nop.Plugin.Payments.Postfinance.Controllers
 
             //List to store Parameters
             Dictionary<string, string> dict = new Dictionary<string, string>();
-            // split the paarms by the '&' sign
+            // split the params by the '&' sign
             string[] parameterPairs = queryString.Split('&');
-            //spilt each name value pair by the '=' sign
+            //split each name value pair by the '=' sign
             foreach (string s in parameterPairs)
             {
                 _logger.Error("xxxxxxxxxxxxxxReturn parameters from Postfinance: ", new NopException(s));
@@ -202,9 +202,7 @@ namespace Nop.Plugin.Payments.Postfinance.Controllers
 
             foreach (KeyValuePair<string, string> kvp in dict)
             {
-                // Key
                 string key = kvp.Key;
-                // Value
                 string value = kvp.Value;
                 //The SHASIGN parameter ends the parameters used for Sha checking
                 if (key != null)
@@ -245,9 +243,8 @@ namespace Nop.Plugin.Payments.Postfinance.Controllers
         {
             byte[] buffer = enc.GetBytes(text);
             SHA1CryptoServiceProvider cryptoTransformSha1 = new SHA1CryptoServiceProvider();
-            string hash = BitConverter.ToString(
+            return BitConverter.ToString(
                 cryptoTransformSha1.ComputeHash(buffer)).Replace("-", "");
-            return hash;
         }
 
         public ActionResult CancelOrder()
